@@ -114,7 +114,7 @@ namespace wclCommunication {
             // Message id 4 is the accept request posted by CreateNewClientConnection. SetRes is
             // always called at the end, even on failure, so the thread waiting in
             // CreateNewClientConnection is released.
-            if (((Message.Category == wclCommon.wclMessageCategory.mcInternal) && (Message.Id == 4))) {
+            if (((Message.Category == wclCommon.wclMessageCategory.Connection) && (Message.Id == 4))) {
                 int res = wclCommunication.wclConnectionErrors.WCL_E_CONNECTION_UNABLE_CREATE_OR_INIT_CLIENT;
                 // This check covers an accept that arrives after Close has begun, when the state
                 // is already ssClosing.
@@ -363,7 +363,7 @@ namespace wclCommunication {
         
         protected override void MessageReceived(wclCommon.wclMessage Message) {
             base.MessageReceived(Message);
-            if (((Message.Category == wclCommon.wclMessageCategory.mcInternal) 
+            if (((Message.Category == wclCommon.wclMessageCategory.Connection) 
                         && (Message.Id == 3))) {
                 this.InternalDisconnect(((wclCommunication.wclClientDisconnectMessage)(Message)).Reason);
             }
@@ -553,7 +553,7 @@ namespace wclCommunication {
         /// </summary>
         protected override void MessageReceived(wclCommon.wclMessage Message) {
             base.MessageReceived(Message);
-            if (((Message.Category == wclCommon.wclMessageCategory.mcInternal) 
+            if (((Message.Category == wclCommon.wclMessageCategory.Connection) 
                         && ((Message.Id == 1) 
                         && (this.Disconnected == false)))) {
                 wclCommunication.wclConnectionDataMessage dataMessage = ((wclCommunication.wclConnectionDataMessage)(Message));
