@@ -44,6 +44,14 @@ namespace wclCommunicationExample
       }
     }
 
+    /** Waits until the server holds Count clients. It adds a client after its OnConnect has
+        run. */
+    private static void ExpectClients(wclTcpServer Server, int Count)
+    {
+      if (!SpinWait.SpinUntil(() => Server.ClientsCount == Count, 10000))
+        throw new TimeoutException("The server did not add the client.");
+    }
+
     public static void Main()
     {
       uint Written;
@@ -71,6 +79,7 @@ namespace wclCommunicationExample
 
       Console.WriteLine("client Connect " + Code(Client.Connect(wclMessageProcessingMethod.mpAsync)));
       Expect(2);
+      ExpectClients(Server, 1);
       Console.WriteLine("server ClientsCount " + Server.ClientsCount);
 
       // Data both ways.
@@ -109,6 +118,7 @@ namespace wclCommunicationExample
       // A client connects again and the server closes, disconnecting it.
       Console.WriteLine("client Connect " + Code(Client.Connect(wclMessageProcessingMethod.mpAsync)));
       Expect(2);
+      ExpectClients(Server, 1);
       Console.WriteLine("server Close " + Code(Server.Close()));
       Expect(2);
       Console.WriteLine("second Close " + Code(Server.Close()));

@@ -288,7 +288,10 @@ namespace wclCommunicationExample
         while (true)
         {
           Socket Client = this.FListener.AcceptSocket();
-          if (this.CreateNewClientConnection(Client) != wclCommon.wclErrors.WCL_E_SUCCESS)
+          // WCL_E_CONNECTION_CLOSED comes when the server closes during the accept, which may
+          // already have handed the socket to a client connection; that connection closes it.
+          int Res = this.CreateNewClientConnection(Client);
+          if ((Res != wclCommon.wclErrors.WCL_E_SUCCESS) && (Res != wclConnectionErrors.WCL_E_CONNECTION_CLOSED))
             Client.Close();
         }
       }
