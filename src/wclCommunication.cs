@@ -126,12 +126,13 @@ namespace wclCommunication {
                     if ((c != null)) {
                         this.SetClientEvents(c);
                         // An exception from Accept is swallowed. res then keeps its starting value
-                        // WCL_E_CONNECTION_UNABLE_CREATE_OR_INIT_CLIENT, and the client is not
-                        // added to the list.
+                        // WCL_E_CONNECTION_UNABLE_CREATE_OR_INIT_CLIENT, the client is not added
+                        // to the list, and a client that was already started is disconnected.
                         try {
                             res = c.Accept(this, ((wclCommunication.wclClientConnectionAcceptMessage)(Message)).Params);
                         }
                         catch  {
+                            c.Disconnect();
                         }
                         // Only clients that were accepted go into FClients. A failed client keeps
                         // its handlers but is never disconnected or closed by InternalClose.

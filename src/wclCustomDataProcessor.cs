@@ -80,6 +80,9 @@ namespace wclCommunication
         Res = this.WriteData(DataPart, out Part);
         if (Res == 0)
           Begin += Part;
+        // A write that succeeds without writing anything would be repeated forever.
+        if ((Res == 0) && (Part == 0))
+          Res = 0x00030009;
       }
 
       return Res;

@@ -25,8 +25,10 @@ namespace wclCommunication
     {
       if (this.FConnection != null)
       {
-        // Detaches from the connection so received data stops reaching this processor.
-        this.FConnection.FProcessor = null;
+        // Detaches from the connection so received data stops reaching this processor. A
+        // processor attached later stays.
+        if (this.FConnection.FProcessor == this)
+          this.FConnection.FProcessor = null;
         this.FConnection = null;
       }
     }

@@ -165,6 +165,16 @@ namespace wclCommunicationTests
       Assert.True(Accept.Wait(10000));
       Assert.Equal(wclConnectionErrors.WCL_E_CONNECTION_UNABLE_FIND_CLIENT_CLASS, Accept.Result);
       Assert.Equal(0, Server.ClientsCount);
+
+      // A connect handler that throws fails the accept, and the accepted client is disconnected.
+      Server.NoClient = false;
+      Server.OnConnect += (Sender, Connection, Error) => throw new InvalidOperationException();
+      Assert.Equal(0, Pair.Client.Connect(wclMessageProcessingMethod.mpAsync));
+      Assert.Equal(0, Pair.ClientEvents.Next("OnConnect").Code);
+      Pair.ServerEvents.Next("OnConnect");
+      Pair.ServerEvents.Next("OnDisconnect");
+      Assert.Equal(wclConnectionErrors.WCL_E_CONNECTION_TERMINATED, Pair.ClientEvents.Next("OnDisconnect").Code);
+      Assert.Equal(0, Server.ClientsCount);
     }
 
     [Fact]
@@ -213,6 +223,17 @@ namespace wclCommunicationTests
         Assert.Equal(0, Send(TestPair.Bytes("abcdefgh")));
         Assert.Equal(new[] { "abcdefgh", "defgh", "gh" }, Parts);
       }
+
+      // A handler that reports success but writes nothing fails the write instead of repeating it.
+      ClientProcessor.OnWrite -= TakeThree;
+      ClientProcessor.OnWrite += (object Sender, byte[] Data, out uint Written, out int WriteResult) =>
+      {
+        Written = 0;
+        WriteResult = 0;
+      };
+      Task<int> Write = Task.Run(() => ClientProcessor.Send(TestPair.Bytes("abc")));
+      Assert.True(Write.Wait(10000));
+      Assert.Equal(wclConnectionErrors.WCL_E_CONNECTION_UNEXPECTED, Write.Result);
     }
 
     [Fact]
@@ -223,12 +244,24 @@ namespace wclCommunicationTests
       Pair.Connect();
       wclExampleClientProcessor ClientProcessor = new wclExampleClientProcessor(Pair.Client);
       wclExampleServerClientProcessor ServerProcessor = new wclExampleServerClientProcessor(Pair.ServerClient);
-      ClientProcessor.Dispose();
-      ServerProcessor.Dispose();
-      Assert.Null(Pair.Client.Processor);
-      Assert.Null(Pair.ServerClient.Processor);
       uint Written;
 
+      // Processors attached later replace them, and keep taking the data once they are disposed.
+      wclExampleClientProcessor NewClientProcessor = new wclExampleClientProcessor(Pair.Client);
+      NewClientProcessor.OnProcessData += (Sender, Data) => Pair.ClientEvents.Add("ProcessData", 0, Sender, Data);
+      wclExampleServerClientProcessor NewServerProcessor = new wclExampleServerClientProcessor(Pair.ServerClient);
+      NewServerProcessor.OnProcessData += (Sender, Data) => Pair.ServerEvents.Add("ProcessData", 0, Sender, Data);
+      ClientProcessor.Dispose();
+      ServerProcessor.Dispose();
+      Assert.Equal(0, Pair.Client.Write(TestPair.Bytes("new up"), out Written));
+      Assert.Equal("new up", Pair.ServerEvents.Next("ProcessData").Data);
+      Assert.Equal(0, Pair.ServerClient.Write(TestPair.Bytes("new down"), out Written));
+      Assert.Equal("new down", Pair.ClientEvents.Next("ProcessData").Data);
+
+      NewClientProcessor.Dispose();
+      NewServerProcessor.Dispose();
+      Assert.Null(Pair.Client.Processor);
+      Assert.Null(Pair.ServerClient.Processor);
       Assert.Equal(0, Pair.Client.Write(TestPair.Bytes("up"), out Written));
       Assert.Equal("up", Pair.ServerEvents.Next("OnData").Data);
       Assert.Equal(0, Pair.ServerClient.Write(TestPair.Bytes("down"), out Written));
