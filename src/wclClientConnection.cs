@@ -99,7 +99,7 @@ namespace wclCommunication
         {
           // Notify application about connection result
           if (Reason == wclCommon.wclErrors.WCL_E_SUCCESS)
-            this.DoConnect(0x00030006);
+            this.DoConnect(wclConnectionErrors.WCL_E_CONNECTION_TERMINATED_BY_USER);
           else
             this.DoConnect(Reason);
         }
@@ -228,14 +228,14 @@ namespace wclCommunication
     {
       // A zero timeout is rejected with an error code.
       if (Timeout == 0)
-        return 0x00010000;
+        return wclCommon.wclErrors.WCL_E_INVALID_ARGUMENT;
 
       lock(this.CS)
       {
         // Only a disconnected client may connect. csPreparing reserves the object, so a concurrent
         // Connect fails here.
         if (this.FState != wclClientState.csDisconnected)
-          return 0x00030000;
+          return wclConnectionErrors.WCL_E_CONNECTION_ACTIVE;
 
         this.FState = wclClientState.csPreparing;
       }
@@ -246,13 +246,13 @@ namespace wclCommunication
       {
         this.FDisconnectEvent = wclManualResetEvent.Create();
         if (this.FDisconnectEvent == null)
-          Res = 0x00030002;
+          Res = wclConnectionErrors.WCL_E_CONNECTION_UNABLE_CREATE_TERMINATE_EVENT;
         else
         {
           this.FConnectedEvent = wclManualResetEvent.Create();
           if (this.FConnectedEvent == null)
           {
-            Res = 0x00030003;
+            Res = wclConnectionErrors.WCL_E_CONNECTION_UNABLE_CREATE_CONNECTION_COMPLETE_EVENT;
           }
           else
           {
@@ -264,7 +264,7 @@ namespace wclCommunication
               // Only the connected event is freed here. The disconnect event is freed by the
               // shared failure path below.
               this.FConnectedEvent.Dispose(); this.FConnectedEvent = null;
-              Res = 0x00030004;
+              Res = wclConnectionErrors.WCL_E_CONNECTION_UNABLE_START_COMMUNICATION;
             }
             else
             {
@@ -313,7 +313,7 @@ namespace wclCommunication
       {
         if ((this.FState != wclClientState.csConnecting) &&
             (this.FState != wclClientState.csConnected))
-          return 0x00030001;
+          return wclConnectionErrors.WCL_E_CONNECTION_NOT_ACTIVE;
         // If still connecting, this reaches OnConnect with a non-zero code, not success.
         this.InternalDisconnect(wclCommon.wclErrors.WCL_E_SUCCESS);
         return wclCommon.wclErrors.WCL_E_SUCCESS;
@@ -343,7 +343,7 @@ namespace wclCommunication
       // All buffer and write calls require csConnected. Otherwise Size stays 0 and an error code
       // is returned.
       if (this.State != wclClientState.csConnected)
-        return 0x00030001;
+        return wclConnectionErrors.WCL_E_CONNECTION_NOT_ACTIVE;
       return this.HalGetReadBufferSize(out Size);
     }
     /// <summary>
@@ -355,7 +355,7 @@ namespace wclCommunication
     {
       Size = 0;
       if (this.State != wclClientState.csConnected)
-        return 0x00030001;
+        return wclConnectionErrors.WCL_E_CONNECTION_NOT_ACTIVE;
       return this.HalGetWriteBufferSize(out Size);
     }
     /// <summary>
@@ -366,7 +366,7 @@ namespace wclCommunication
     public int SetReadBufferSize(uint Size)
     {
       if (this.State != wclClientState.csConnected)
-        return 0x00030001;
+        return wclConnectionErrors.WCL_E_CONNECTION_NOT_ACTIVE;
       return this.HalSetReadBufferSize(Size);
     }
     /// <summary>
@@ -377,7 +377,7 @@ namespace wclCommunication
     public int SetWriteBufferSize(uint Size)
     {
       if (this.State != wclClientState.csConnected)
-        return 0x00030001;
+        return wclConnectionErrors.WCL_E_CONNECTION_NOT_ACTIVE;
       return this.HalSetWriteBufferSize(Size);
     }
     /// <summary>
@@ -391,10 +391,10 @@ namespace wclCommunication
       Written = 0;
 
       if (this.State != wclClientState.csConnected)
-        return 0x00030001;
+        return wclConnectionErrors.WCL_E_CONNECTION_NOT_ACTIVE;
       // Null or empty data is rejected before reaching HalWrite.
       if ((Data == null) || (Data.Length == 0))
-        return 0x00010000;
+        return wclCommon.wclErrors.WCL_E_INVALID_ARGUMENT;
       return this.HalWrite(Data, out Written);
     }
     /// <summary>
@@ -446,7 +446,7 @@ namespace wclCommunication
         {
           // Size becomes 0 while Buffer is IntPtr.Zero, so the next call allocates again.
           Size = 0;
-          return 0x00010001;
+          return wclCommon.wclErrors.WCL_E_OUTOFMEMORY;
         }
       }
       // The buffer is cleared on every call, including when it is reused.

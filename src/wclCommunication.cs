@@ -33,7 +33,7 @@ namespace wclCommunication {
         private void CommunicationThread() {
             this.FThreadInitResult = this.HalPrepare();
             this.FThreadInitDoneEvent.SetEvent();
-            if ((this.FThreadInitResult == 0)) {
+            if ((this.FThreadInitResult == wclErrors.WCL_E_SUCCESS)) {
                 this.HalListen(this.FCloseEvent);
                 this.HalClose();
             }
@@ -111,10 +111,10 @@ namespace wclCommunication {
         
         protected override void MessageReceived(wclCommon.wclMessage Message) {
             base.MessageReceived(Message);
-            // Message id 4 is the accept request posted by CreateNewClientConnection. SetRes is
-            // always called at the end, even on failure, so the thread waiting in
-            // CreateNewClientConnection is released.
-            if (((Message.Category == wclCommon.wclMessageCategory.Connection) && (Message.Id == 4))) {
+            // The accept request is posted by CreateNewClientConnection. SetRes is always called
+            // at the end, even on failure, so the thread waiting in CreateNewClientConnection is
+            // released.
+            if (((Message.Category == wclCommon.wclMessageCategory.Connection) && (Message.Id == wclCommunication.wclConnectionMessage.WCL_MSG_ID_CONNECTION_CLIENT_ACCEPT))) {
                 int res = wclCommunication.wclConnectionErrors.WCL_E_CONNECTION_UNABLE_CREATE_OR_INIT_CLIENT;
                 // This check covers an accept that arrives after Close has begun, when the state
                 // is already ssClosing.
@@ -323,7 +323,7 @@ namespace wclCommunication {
         private void CommunicationThread() {
             this.FThreadInitResult = this.HalAccept();
             this.FThreadInitDoneEvent.SetEvent();
-            if ((this.FThreadInitResult == 0)) {
+            if ((this.FThreadInitResult == wclErrors.WCL_E_SUCCESS)) {
                 this.HalCommunicate(this.FDisconnectEvent);
                 this.HalDisconnect();
             }
@@ -353,7 +353,7 @@ namespace wclCommunication {
         }
         
         /// <summary>
-        /// Disconnection is posted as message id 3, so InternalDisconnect runs on the receiver
+        /// Disconnection is posted as a message, so InternalDisconnect runs on the receiver
         /// thread and not on the communication thread that CloseThread waits for.
         /// </summary>
         protected void NotifyClosed(int Reason) {
@@ -365,7 +365,7 @@ namespace wclCommunication {
         protected override void MessageReceived(wclCommon.wclMessage Message) {
             base.MessageReceived(Message);
             if (((Message.Category == wclCommon.wclMessageCategory.Connection) 
-                        && (Message.Id == 3))) {
+                        && (Message.Id == wclCommunication.wclConnectionMessage.WCL_MSG_ID_CONNECTION_CLIENT_DISCONNECT))) {
                 this.InternalDisconnect(((wclCommunication.wclClientDisconnectMessage)(Message)).Reason);
             }
         }
@@ -548,14 +548,13 @@ namespace wclCommunication {
         }
         
         /// <summary>
-        /// Message id 1 carries received data. Data that is still queued after the client has
-        /// disconnected is dropped. When a processor is set it takes the data, and OnData does not
-        /// fire.
+        /// Data that is still queued after the client has disconnected is dropped. When a processor
+        /// is set it takes the data, and OnData does not fire.
         /// </summary>
         protected override void MessageReceived(wclCommon.wclMessage Message) {
             base.MessageReceived(Message);
             if (((Message.Category == wclCommon.wclMessageCategory.Connection) 
-                        && ((Message.Id == 1) 
+                        && ((Message.Id == wclCommunication.wclConnectionMessage.WCL_MSG_ID_CONNECTION_DATA) 
                         && (this.Disconnected == false)))) {
                 wclCommunication.wclConnectionDataMessage dataMessage = ((wclCommunication.wclConnectionDataMessage)(Message));
                 {

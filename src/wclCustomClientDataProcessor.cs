@@ -44,7 +44,7 @@ namespace wclCommunication
       if (this.FConnectionSet)
       {
         Written = 0;
-        return 0x00030008;
+        return wclConnectionErrors.WCL_E_CONNECTION_CLOSED;
       }
 
       int Res;

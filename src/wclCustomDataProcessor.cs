@@ -52,7 +52,7 @@ namespace wclCommunication
       {
         // Without an OnWrite handler the write fails with an error code and nothing is written.
         Written = 0;
-        WriteResult = 0x00030008;
+        WriteResult = wclConnectionErrors.WCL_E_CONNECTION_CLOSED;
       }
     }
     /// <summary>
@@ -64,13 +64,13 @@ namespace wclCommunication
     protected int Write(byte[] Data)
     {
       if ((Data == null) || (Data.Length == 0))
-        return 0x00010000;
+        return wclCommon.wclErrors.WCL_E_INVALID_ARGUMENT;
 
       uint Begin = 0;
-      int Res = 0;
+      int Res = wclCommon.wclErrors.WCL_E_SUCCESS;
       // Writes the unwritten tail until everything is written or an error occurs. For example,
       // with 100 bytes and 60 written first, Begin becomes 60 and the next pass writes 40.
-      while (((ulong)Begin < (ulong)Data.Length) && (Res == 0))
+      while (((ulong)Begin < (ulong)Data.Length) && (Res == wclCommon.wclErrors.WCL_E_SUCCESS))
       {
         uint Part;
         // Each pass copies the remainder, because WriteData takes a whole array.
@@ -78,11 +78,11 @@ namespace wclCommunication
         Array.Copy(Data, Begin, DataPart, 0, Data.Length - Begin);
         
         Res = this.WriteData(DataPart, out Part);
-        if (Res == 0)
+        if (Res == wclCommon.wclErrors.WCL_E_SUCCESS)
           Begin += Part;
         // A write that succeeds without writing anything would be repeated forever.
-        if ((Res == 0) && (Part == 0))
-          Res = 0x00030009;
+        if ((Res == wclCommon.wclErrors.WCL_E_SUCCESS) && (Part == 0))
+          Res = wclConnectionErrors.WCL_E_CONNECTION_UNEXPECTED;
       }
 
       return Res;
