@@ -173,8 +173,8 @@ namespace wclCommunication {
         }
         
         protected virtual void SetClientEvents(wclCommunication.wclServerClientConnection Client) {
-            Client.OnConnect += new wclCommunication.wclClientConnectionConnectEvent(this.ClientConnect);
-            Client.OnDisconnect += new wclCommunication.wclClientConnectionDisconnectEvent(this.ClientDisconnect);
+            Client.OnConnect += this.ClientConnect;
+            Client.OnDisconnect += this.ClientDisconnect;
         }
         
         public wclServerConnection() {
@@ -213,15 +213,13 @@ namespace wclCommunication {
         }
         
         public int Listen(wclCommon.wclMessageProcessingMethod MessageProcessing) {
-            int result;
-            result = wclErrors.WCL_E_SUCCESS;
             if ((this.FState != wclCommunication.wclServerState.ssClosed)) {
                 return wclCommunication.wclConnectionErrors.WCL_E_CONNECTION_ACTIVE;
             }
             // ssPreparing makes a second Listen call return WCL_E_CONNECTION_ACTIVE while this one
             // is still running. Every failure path below puts the state back to ssClosed.
             this.FState = wclCommunication.wclServerState.ssPreparing;
-            result = this.Receiver.Open(MessageProcessing);
+            int result = this.Receiver.Open(MessageProcessing);
             if ((result == wclErrors.WCL_E_SUCCESS)) {
                 this.FCloseEvent = wclManualResetEvent.Create();
                 if ((this.FCloseEvent == null)) {
@@ -234,7 +232,7 @@ namespace wclCommunication {
                         result = wclCommunication.wclConnectionErrors.WCL_E_CONNECTION_UNABLE_CREATE_INIT_EVENT;
                     }
                     else {
-                        this.FThread = wclThreads.CreateThread(new System.Threading.ThreadStart(this.CommunicationThread));
+                        this.FThread = wclThreads.CreateThread(this.CommunicationThread);
                         if ((this.FThread == null)) {
                             result = wclCommunication.wclConnectionErrors.WCL_E_CONNECTION_UNABLE_START_COMMUNICATION;
                         }
@@ -335,7 +333,7 @@ namespace wclCommunication {
         /// here, and InternalClose's loop depends on that.
         /// </summary>
         private void InternalDisconnect(int Reason) {
-            if ((this.FDisconnected == false)) {
+            if (!this.FDisconnected) {
                 this.FDisconnected = true;
                 this.Receiver.Close();
                 this.FDisconnectEvent.SetEvent();
@@ -383,8 +381,6 @@ namespace wclCommunication {
         }
         
         internal virtual int Accept(wclCommunication.wclServerConnection Server, object Params) {
-            int result;
-            result = wclErrors.WCL_E_SUCCESS;
             if ((Server == null)) {
                 return wclCommon.wclErrors.WCL_E_INVALID_ARGUMENT;
             }
@@ -394,7 +390,7 @@ namespace wclCommunication {
             this.FDisconnected = false;
             this.FServer = Server;
             this.FParams = Params;
-            result = this.Receiver.Open(this.FServer.MessageProcessing);
+            int result = this.Receiver.Open(this.FServer.MessageProcessing);
             if ((result == wclErrors.WCL_E_SUCCESS)) {
                 this.FDisconnectEvent = wclManualResetEvent.Create();
                 if ((this.FDisconnectEvent == null)) {
@@ -407,7 +403,7 @@ namespace wclCommunication {
                         result = wclCommunication.wclConnectionErrors.WCL_E_CONNECTION_UNABLE_CREATE_INIT_EVENT;
                     }
                     else {
-                        this.FThread = wclThreads.CreateThread(new System.Threading.ThreadStart(this.CommunicationThread));
+                        this.FThread = wclThreads.CreateThread(this.CommunicationThread);
                         if ((this.FThread == null)) {
                             result = wclCommunication.wclConnectionErrors.WCL_E_CONNECTION_UNABLE_START_COMMUNICATION;
                         }
@@ -555,15 +551,13 @@ namespace wclCommunication {
             base.MessageReceived(Message);
             if (((Message.Category == wclCommon.wclMessageCategory.Connection) 
                         && ((Message.Id == wclCommunication.wclConnectionMessage.WCL_MSG_ID_CONNECTION_DATA) 
-                        && (this.Disconnected == false)))) {
+                        && !this.Disconnected))) {
                 wclCommunication.wclConnectionDataMessage dataMessage = ((wclCommunication.wclConnectionDataMessage)(Message));
-                {
-                    if ((this.FProcessor != null)) {
-                        this.FProcessor.ProcessData(dataMessage.Data);
-                    }
-                    else {
-                        this.DoData(dataMessage.Data);
-                    }
+                if ((this.FProcessor != null)) {
+                    this.FProcessor.ProcessData(dataMessage.Data);
+                }
+                else {
+                    this.DoData(dataMessage.Data);
                 }
             }
         }
@@ -573,7 +567,7 @@ namespace wclCommunication {
         /// client to this class in order to attach OnData.
         /// </summary>
         internal override int Accept(wclCommunication.wclServerConnection Server, object Params) {
-            if ((Server is wclCommunication.wclServerDataConnection == false)) {
+            if (!(Server is wclCommunication.wclServerDataConnection)) {
                 return wclCommon.wclErrors.WCL_E_INVALID_ARGUMENT;
             }
             return base.Accept(Server, Params);
@@ -672,7 +666,7 @@ namespace wclCommunication {
         /// </summary>
         protected override void SetClientEvents(wclCommunication.wclServerClientConnection Client) {
             base.SetClientEvents(Client);
-            ((wclCommunication.wclServerClientDataConnection)(Client)).OnData += new wclCommunication.wclConnectionDataEvent(this.ClientData);
+            ((wclCommunication.wclServerClientDataConnection)(Client)).OnData += this.ClientData;
         }
         
         protected virtual void DoData(wclCommunication.wclServerClientDataConnection Client, byte[] Data) {

@@ -70,7 +70,7 @@ namespace wclCommunication
       int Res = wclCommon.wclErrors.WCL_E_SUCCESS;
       // Writes the unwritten tail until everything is written or an error occurs. For example,
       // with 100 bytes and 60 written first, Begin becomes 60 and the next pass writes 40.
-      while (((ulong)Begin < (ulong)Data.Length) && (Res == wclCommon.wclErrors.WCL_E_SUCCESS))
+      while ((Begin < Data.Length) && (Res == wclCommon.wclErrors.WCL_E_SUCCESS))
       {
         uint Part;
         // Each pass copies the remainder, because WriteData takes a whole array.
