@@ -122,22 +122,22 @@ namespace wclCommunication {
                     res = wclCommunication.wclConnectionErrors.WCL_E_CONNECTION_NOT_ACTIVE;
                 }
                 else {
-                    wclCommunication.wclServerClientConnection c = this.HalCreateClient();
-                    if ((c != null)) {
-                        this.SetClientEvents(c);
+                    wclCommunication.wclServerClientConnection client = this.HalCreateClient();
+                    if ((client != null)) {
+                        this.SetClientEvents(client);
                         // An exception from Accept is swallowed. res then keeps its starting value
                         // WCL_E_CONNECTION_UNABLE_CREATE_OR_INIT_CLIENT, the client is not added
                         // to the list, and a client that was already started is disconnected.
                         try {
-                            res = c.Accept(this, ((wclCommunication.wclClientConnectionAcceptMessage)(Message)).Params);
+                            res = client.Accept(this, ((wclCommunication.wclClientConnectionAcceptMessage)(Message)).Params);
                         }
-                        catch  {
-                            c.Disconnect();
+                        catch {
+                            client.Disconnect();
                         }
                         // Only clients that were accepted go into FClients. A failed client keeps
                         // its handlers but is never disconnected or closed by InternalClose.
                         if ((res == wclErrors.WCL_E_SUCCESS)) {
-                            this.FClients.Add(c);
+                            this.FClients.Add(client);
                         }
                     }
                     else {
