@@ -510,7 +510,7 @@ namespace wclCommunication {
         /// reported 0 keeps the existing buffer. The buffer is zeroed on every call. If allocation
         /// fails, Buffer is zero and Size is 0, so the next call allocates again.
         /// </summary>
-        protected int AllocateReadBuffer(ref nint Buffer, ref uint Size) {
+        protected int AllocateReadBuffer(ref System.IntPtr Buffer, ref uint Size) {
             uint realSize;
             int hr = this.GetReadBufferSize(out realSize);
             if ((hr != wclCommon.wclErrors.WCL_E_SUCCESS)) {
