@@ -79,10 +79,12 @@ namespace wclCommunication
         
         Res = this.WriteData(DataPart, out Part);
         if (Res == wclCommon.wclErrors.WCL_E_SUCCESS)
+        {
           Begin += Part;
-        // A write that succeeds without writing anything would be repeated forever.
-        if ((Res == wclCommon.wclErrors.WCL_E_SUCCESS) && (Part == 0))
-          Res = wclConnectionErrors.WCL_E_CONNECTION_UNEXPECTED;
+          // A write that succeeds without writing anything would be repeated forever.
+          if (Part == 0)
+            Res = wclConnectionErrors.WCL_E_CONNECTION_UNEXPECTED;
+        }
       }
 
       return Res;
